@@ -21,8 +21,11 @@ internal static class Program
             UiTheme.Initialize();
             // Sebelum Application.Run agar pixel DPI benar dari awal (hindari form blur
             // / proporsi kacau setelah EnableVisualStyles menerapkan manifest DPI awal).
+            // net48 has no SetHighDpiMode; App.config's DpiAwareness key sets PerMonitorV2 there.
+#if NET
             System.Windows.Forms.Application.SetHighDpiMode(
                 System.Windows.Forms.HighDpiMode.PerMonitorV2);
+#endif
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
@@ -247,35 +250,11 @@ internal static class Program
                 batch = joined;
             }
 
-            int okCount = 0, skipCount = 0, failCount = 0;
-            var problems = new List<string>();
-            var presetName = "Ukuran sendiri";
+            string report;
+            int failCount;
             try
             {
-                foreach (var file in batch)
-                {
-                    // Guards the custom preset that had neither width nor percent; throwing lands
-                    // in Main's handler and returns 1.
-                    if (preset is null)
-                    {
-                        throw new InvalidOperationException("custom tanpa ukuran (internal)");
-                    }
-                    var r = ImageResizer.Resize(file, preset);
-                    switch (r.Status)
-                    {
-                        case ImageResizer.Status.Ok:
-                            okCount++;
-                            break;
-                        case ImageResizer.Status.Skipped:
-                            skipCount++;
-                            problems.Add($"• Lewat: {Path.GetFileName(file)} — {r.Detail}");
-                            break;
-                        default:
-                            failCount++;
-                            problems.Add($"• Gagal: {Path.GetFileName(file)} — {r.Detail}");
-                            break;
-                    }
-                }
+                report = ResizeBatch(batch, preset, null, out failCount);
             }
             finally
             {
@@ -287,28 +266,10 @@ internal static class Program
                 }
             }
 
-            var report = new StringBuilder();
-            report.AppendLine($"Preset: {preset?.Title ?? presetName}");
-            report.AppendLine($"Selesai: {okCount} berhasil, {skipCount} dilewati, {failCount} gagal (dari {batch.Count} file).");
-            if (problems.Count > 0)
-            {
-                report.AppendLine();
-                // The report lists at most 15 problems and summarises the rest as a count, e.g. 20
-                // problems show 15 lines plus "… dan 5 lainnya".
-                foreach (var line in problems.Take(15))
-                {
-                    report.AppendLine(line);
-                }
-                if (problems.Count > 15)
-                {
-                    report.AppendLine($"… dan {problems.Count - 15} lainnya.");
-                }
-            }
-
             try
             {
                 var diagPath = Path.Combine(Path.GetTempPath(), "ResizePicture.last.log");
-                File.WriteAllText(diagPath, report.ToString());
+                File.WriteAllText(diagPath, report);
             }
             catch { /* ignore */ }
 
@@ -321,10 +282,71 @@ internal static class Program
         return form.ExitCode;
     }
 
+    /// <summary>
+    /// Resizes every file of the batch and returns the report shared by the quiet log and
+    /// ResultForm's summary; progress, when given, gets the count of files done after each file.
+    /// </summary>
+    internal static string ResizeBatch(
+        IReadOnlyList<string> batch,
+        Presets.Definition? preset,
+        Action<int>? progress,
+        out int failCount)
+    {
+        int okCount = 0, skipCount = 0;
+        failCount = 0;
+        var problems = new List<string>();
+        var presetName = "Ukuran sendiri";
+
+        foreach (var file in batch)
+        {
+            // Guards the custom preset that had neither width nor percent; throwing lands
+            // in Main's handler and returns 1.
+            if (preset is null)
+            {
+                throw new InvalidOperationException("custom tanpa ukuran (internal)");
+            }
+            var r = ImageResizer.Resize(file, preset);
+            switch (r.Status)
+            {
+                case ImageResizer.Status.Ok:
+                    okCount++;
+                    break;
+                case ImageResizer.Status.Skipped:
+                    skipCount++;
+                    problems.Add($"• Lewat: {Path.GetFileName(file)} — {r.Detail}");
+                    break;
+                default:
+                    failCount++;
+                    problems.Add($"• Gagal: {Path.GetFileName(file)} — {r.Detail}");
+                    break;
+            }
+            progress?.Invoke(okCount + skipCount + failCount);
+        }
+
+        var report = new StringBuilder();
+        report.AppendLine($"Preset: {preset?.Title ?? presetName}");
+        report.AppendLine($"Selesai: {okCount} berhasil, {skipCount} dilewati, {failCount} gagal (dari {batch.Count} file).");
+        if (problems.Count > 0)
+        {
+            report.AppendLine();
+            // The report lists at most 15 problems and summarises the rest as a count, e.g. 20
+            // problems show 15 lines plus "… dan 5 lainnya".
+            foreach (var line in problems.Take(15))
+            {
+                report.AppendLine(line);
+            }
+            if (problems.Count > 15)
+            {
+                report.AppendLine($"… dan {problems.Count - 15} lainnya.");
+            }
+        }
+        return report.ToString();
+    }
+
     private static void Show(string text, bool isError)
     {
         MessageBoxW(
-            nint.Zero,
+            IntPtr.Zero,
             text,
             "Resize Picture",
             MB_OK | (isError ? MB_ICONERROR : MB_ICONINFORMATION));
