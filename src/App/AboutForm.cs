@@ -76,6 +76,8 @@ internal sealed class AboutForm : Form
             Font = UiTheme.Font(9.5f),
             ForeColor = UiTheme.TextSecondary,
             AutoSize = false,
+            // Shows the "&" of "10 & 11" instead of taking it as a mnemonic.
+            UseMnemonic = false,
             Location = new Point(24, 132),
             Size = new Size(392, 52),
         };
@@ -151,6 +153,8 @@ internal sealed class AboutForm : Form
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
+            // Paints the parent's colour first, so the corners outside the pill are not left blank.
+            base.OnPaintBackground(e);
             var g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             var rect = new RectangleF(0, 0, Width, Height);
@@ -166,10 +170,11 @@ internal sealed class AboutForm : Form
         }
     }
 
-    // Runs the About window as the application's main form.
+    // Runs the About window as a modal dialog, so the close button's DialogResult closes it.
     public static void ShowAbout()
     {
         // Starts a message loop and blocks until the window closes.
-        Application.Run(new AboutForm());
+        using var form = new AboutForm();
+        form.ShowDialog();
     }
 }
