@@ -64,15 +64,28 @@ internal static class ImageResizer
         // Quality only affects the lossy formats; PNG, BMP and GIF are given 100.
         var quality = encodeFormat is SKEncodedImageFormat.Jpeg or SKEncodedImageFormat.Webp ? 90 : 100;
 
+        // Skia has no BMP or GIF encoder: those are encoded as lossless PNG here and saved in
+        // their own format by System.Drawing below.
+        var viaDrawing = encodeFormat is SKEncodedImageFormat.Bmp or SKEncodedImageFormat.Gif;
         byte[] bytes;
         using (var image = SKImage.FromBitmap(resized))
-        using (var data = image.Encode(encodeFormat, quality))
+        using (var data = image.Encode(viaDrawing ? SKEncodedImageFormat.Png : encodeFormat, quality))
         {
             if (data is null)
             {
                 return Result.Failed("encode gagal");
             }
             bytes = data.ToArray();
+        }
+        if (viaDrawing)
+        {
+            using var png = new MemoryStream(bytes);
+            using var bitmap = new System.Drawing.Bitmap(png);
+            using var output = new MemoryStream();
+            bitmap.Save(output, encodeFormat == SKEncodedImageFormat.Bmp
+                ? System.Drawing.Imaging.ImageFormat.Bmp
+                : System.Drawing.Imaging.ImageFormat.Gif);
+            bytes = output.ToArray();
         }
 
         // The output path is chosen after encoding, so a failed decode, resize or encode never
@@ -146,8 +159,8 @@ internal static class ImageResizer
     }
 
     /// <summary>
-    /// Unknown extensions fall back to JPEG, so the output bytes always match one of these five
-    /// encoders.
+    /// Unknown extensions fall back to JPEG. Skia encodes PNG, JPEG and WEBP itself; Resize hands
+    /// BMP and GIF to System.Drawing.
     /// </summary>
     private static SKEncodedImageFormat ToEncodeFormat(string ext) =>
         ext.ToLowerInvariant() switch
