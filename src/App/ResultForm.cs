@@ -11,7 +11,8 @@ internal sealed class ResultForm : Form
     private readonly string _batchKey;
 
     /// <summary>
-    /// True once TryJoin made this invocation the leader; it then owes Batching.Finish.
+    /// True once TryJoin made this invocation the leader; it then owes Batching.Finish when the
+    /// window closes.
     /// </summary>
     private bool _leader;
 
@@ -101,47 +102,55 @@ internal sealed class ResultForm : Form
         base.OnLoad(e);
     }
 
-    protected override async void OnShown(EventArgs e)
+    protected override void OnShown(EventArgs e)
     {
         base.OnShown(e);
-        try
+        // A custom run without a size asks once; cancelling ends the run without resizing.
+        _preset ??= CustomSizeForm.Prompt(this);
+        if (_preset is null)
         {
-            // A custom run without a size asks once; cancelling ends the run without resizing.
-            _preset ??= CustomSizeForm.Prompt(this);
-            if (_preset is null)
-            {
-                Close();
-                return;
-            }
+            Close();
+            return;
+        }
 
-            var preset = _preset;
-            _heading.Text = preset.Title;
-            _progress.Maximum = _files.Count;
-            ShowProgress(0);
+        var preset = _preset;
+        _heading.Text = preset.Title;
+        _progress.Maximum = _files.Count;
+        ShowProgress(0);
 
-            // Resized off the UI thread; each finished file moves the bar.
-            var failCount = 0;
-            var report = await Task.Run(() => Program.ResizeBatch(
+        // Resized off the UI thread; the bar and the summary are updated back on it.
+        Task.Run(() =>
+        {
+            var report = Program.ResizeBatch(
                 _files,
                 preset,
                 done => BeginInvoke(() => ShowProgress(done)),
-                out failCount));
+                out var failCount);
+            return (report, failCount);
+        }).ContinueWith(work => BeginInvoke(() => ShowSummary(work)));
+    }
 
-            ExitCode = failCount > 0 ? 1 : 0;
-            _heading.Text = "Selesai";
-            _summary.Text = report.TrimEnd();
-            _summary.Visible = true;
-            _closeButton.Enabled = true;
-            _closeButton.Focus();
-        }
-        finally
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        // Every run ends by closing this window, on the UI thread that joined and so owns the
+        // batch mutex.
+        if (_leader)
         {
-            // Runs on the UI thread that joined, which is the thread that owns the batch mutex.
-            if (_leader)
-            {
-                Batching.Finish();
-            }
+            Batching.Finish();
         }
+        base.OnFormClosed(e);
+    }
+
+    private void ShowSummary(Task<(string Report, int FailCount)> work)
+    {
+        // GetResult throws here, on the UI thread, whatever the resize threw.
+        var (report, failCount) = work.GetAwaiter().GetResult();
+        ExitCode = failCount > 0 ? 1 : 0;
+        _heading.Text = "Selesai";
+        _summary.Text = report.TrimEnd();
+        _summary.Visible = true;
+        _closeButton.Enabled = true;
+        _closeButton.Focus();
     }
 
     private void ShowProgress(int done)
