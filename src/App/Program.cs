@@ -234,7 +234,7 @@ internal static class Program
             return 2;
         }
 
-        var diagnostic = isCustom ? "custom" : preset!.Id;
+        var batchKey = isCustom ? "custom" : preset!.Id;
 
         if (quiet)
         {
@@ -243,7 +243,7 @@ internal static class Program
             // false this process exits with 0 and processes nothing.
             if (listPath is null)
             {
-                if (!Batching.TryJoin(diagnostic, files, out var joined))
+                if (!Batching.TryJoin(batchKey, files, out var joined))
                 {
                     return 0;
                 }
@@ -295,7 +295,6 @@ internal static class Program
         int okCount = 0, skipCount = 0;
         failCount = 0;
         var problems = new List<string>();
-        var presetName = "Ukuran sendiri";
 
         foreach (var file in batch)
         {
@@ -324,7 +323,7 @@ internal static class Program
         }
 
         var report = new StringBuilder();
-        report.AppendLine($"Preset: {preset?.Title ?? presetName}");
+        report.AppendLine($"Preset: {preset?.Title ?? "Ukuran sendiri"}");
         report.AppendLine($"Selesai: {okCount} berhasil, {skipCount} dilewati, {failCount} gagal (dari {batch.Count} file).");
         if (problems.Count > 0)
         {
