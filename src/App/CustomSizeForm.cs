@@ -122,14 +122,14 @@ internal sealed class CustomSizeForm : Form
 
         var trimmed = raw.Trim();
         // Invariant culture keeps parsing the same on every system locale.
-        var cult = System.Globalization.CultureInfo.InvariantCulture;
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
 
         if (trimmed.EndsWith('%'))
         {
             // The percent sign is dropped before parsing; with NumberStyles.Integer, surrounding
             // spaces such as "50 %" still parse, but decimals like "12.5%" do not.
             var number = trimmed[..^1];
-            if (!int.TryParse(number, System.Globalization.NumberStyles.Integer, cult, out var pct) ||
+            if (!int.TryParse(number, System.Globalization.NumberStyles.Integer, culture, out var pct) ||
                 pct < 1 || pct > 100)
             {
                 return false;
@@ -147,7 +147,7 @@ internal sealed class CustomSizeForm : Form
         }
 
         // Input without a percent sign is a maximum width in pixels, from 16 to 20000.
-        if (!int.TryParse(trimmed, System.Globalization.NumberStyles.Integer, cult, out var px) ||
+        if (!int.TryParse(trimmed, System.Globalization.NumberStyles.Integer, culture, out var px) ||
             px < 16 || px > 20000)
         {
             return false;
